@@ -17,7 +17,7 @@ namespace QuareFen.LocalStorage
 
         public DataStorage(string fileName)
         {
-            fileConnection = new FileConnection(new DataSource(fileName), canUseSQLite3ProviderAssemblyForCurrentProcess: true);
+            fileConnection = new FileConnection(new DataSource(fileName), useSeparateConnectionForReadOnlyAccess: true);
         }
 
         /// <summary>

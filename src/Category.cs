@@ -1,0 +1,6 @@
+#nullable enable
+
+namespace QuareFen.LocalStorage
+{
+    internal record Category(long Id, string Name);
+}

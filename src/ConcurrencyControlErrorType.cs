@@ -1,0 +1,8 @@
+namespace QuareFen.LocalStorage
+{
+    public enum ConcurrencyControlErrorType
+    {
+        KeyAlreadyExists,
+        KeyHasBeenModifiedOrDoesNotExist
+    }
+}

@@ -1,0 +1,9 @@
+using System.Data;
+
+namespace QuareFen.LocalStorage
+{
+    internal interface IDbDataReader : IDataReader
+    {
+        bool HasRows { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace QuareFen.LocalStorage
+{
+    internal interface IPreparedDataCommandProvider
+    {
+        DataCommand GetDataCommand(DataCommandType dataCommandType);
+    }
+}

@@ -1,0 +1,6 @@
+#nullable enable
+
+namespace QuareFen.LocalStorage
+{
+    internal record StorageKey(long Id, long CategoryId, string Name);
+}
