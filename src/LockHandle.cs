@@ -19,7 +19,10 @@ namespace QuareFen.LocalStorage
 
 		public void Dispose()
 		{
-			Monitor.Exit(locker);
+			if (locker != null)
+			{
+				Monitor.Exit(locker);
+			}
 		}
 	}
 }
