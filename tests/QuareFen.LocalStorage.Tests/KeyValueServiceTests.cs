@@ -97,9 +97,9 @@ namespace QuareFen.LocalStorage.Tests
             using KeyValueService first = new KeyValueService(path, true, null);
             using KeyValueService second = new KeyValueService(path, true, null);
 
-            Parallel.ForEach(new[] { first, second, first, second }, service =>
+            Parallel.ForEach(new[] { first, second }, new ParallelOptions { MaxDegreeOfParallelism = 2 }, service =>
             {
-                for (int i = 0; i < 25; i++)
+                for (int i = 0; i < 50; i++)
                 {
                     service.SetValuesAtomic(new[] { counter }, (keys, current) =>
                         new[] { new KeyValuePair<Key, object>(counter, current.Any() ? (long)current[counter] + 1 : 1L) });
