@@ -819,6 +819,12 @@ namespace QuareFen.LocalStorage
 					{
 						// Unsubscribe first, so a signal during teardown no longer starts a sync.
 						dataStoreHasChangedEvent.Signaled -= DataStoreHasChangedEvent_Signaled;
+						// A signal still waiting out its delay goes now, so other processes hear of
+						// the last writes even when this process ends next.
+						if (Interlocked.Exchange(ref hasScheduledTriggerDataStoreHasChangedEvent, 0) == 1)
+						{
+							dataStoreHasChangedEvent.Trigger();
+						}
 						dataStoreHasChangedEvent.Dispose();
 					}
 
