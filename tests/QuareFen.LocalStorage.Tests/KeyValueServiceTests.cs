@@ -39,8 +39,7 @@ namespace QuareFen.LocalStorage.Tests
             File.Copy(path, copy);
             using (KeyValueService reopened = new KeyValueService(copy, false, null))
             {
-                Assert.True(reopened.TryGetValue(Color, out object value));
-                Assert.Equal("red", value);
+                TestStore.AssertValue("red", reopened, Color);
             }
         }
 
@@ -52,15 +51,13 @@ namespace QuareFen.LocalStorage.Tests
             foreach (object expected in values)
             {
                 service.SetValue(Color, expected);
-                Assert.True(service.TryGetValue(Color, out object value));
-                Assert.Equal(expected, value);
+                TestStore.AssertValue(expected, service, Color);
             }
 
             Key sameNameOtherCategory = new Key("color", "theme");
             service.SetValue(sameNameOtherCategory, "blue");
             service.SetValue(Color, "red");
-            Assert.True(service.TryGetValue(sameNameOtherCategory, out object other));
-            Assert.Equal("blue", other);
+            TestStore.AssertValue("blue", service, sameNameOtherCategory);
             Assert.False(service.TryGetValue(new Key("never", "written"), out _));
         }
 
@@ -107,8 +104,7 @@ namespace QuareFen.LocalStorage.Tests
             });
 
             using KeyValueService reader = new KeyValueService(path, false, null);
-            Assert.True(reader.TryGetValue(counter, out object value));
-            Assert.Equal(100L, value);
+            TestStore.AssertValue(100L, reader, counter);
         }
 
         [Fact]
@@ -129,8 +125,7 @@ namespace QuareFen.LocalStorage.Tests
             Assert.False(writer.TryGetValue(first, out _));
             Assert.False(writer.TryGetValue(second, out _));
             writer.SetValue(first, 3L);
-            Assert.True(writer.TryGetValue(first, out object value));
-            Assert.Equal(3L, value);
+            TestStore.AssertValue(3L, writer, first);
         }
 
         [Fact]
@@ -150,8 +145,7 @@ namespace QuareFen.LocalStorage.Tests
 
             Assert.Equal(new[] { Color }, TestStore.Next(ownChanges));
             Assert.Equal(new[] { Color }, TestStore.Next(otherChanges));
-            Assert.True(listener.TryGetValue(Color, out object value));
-            Assert.Equal("green", value);
+            TestStore.AssertValue("green", listener, Color);
         }
 
         [Fact]

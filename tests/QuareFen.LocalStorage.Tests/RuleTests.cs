@@ -54,8 +54,7 @@ namespace QuareFen.LocalStorage.Tests
             });
 
             Assert.Equal(new object[] { null, 10L }, seen);
-            Assert.True(service.TryGetValue(Counter, out object value));
-            Assert.Equal(11L, value);
+            TestStore.AssertValue(11L, service, Counter);
         }
 
         [Fact]
@@ -76,8 +75,7 @@ namespace QuareFen.LocalStorage.Tests
 
             Assert.Equal(100, calls);
             using KeyValueService reader = new KeyValueService(path, false, null);
-            Assert.True(reader.TryGetValue(Counter, out object value));
-            Assert.Equal(100L, value);
+            TestStore.AssertValue(100L, reader, Counter);
         }
 
         [Fact]
@@ -100,8 +98,7 @@ namespace QuareFen.LocalStorage.Tests
             // The other service never loaded the key, so it writes by name and category.
             other.SetValue(Counter, 2L);
             Assert.Equal((written.id, (object)2L, removed.versionId + 1, 0L), ReadRow(path));
-            Assert.True(service.TryGetValue(Counter, out object revived));
-            Assert.Equal(2L, revived);
+            TestStore.AssertValue(2L, service, Counter);
         }
 
         private static (long id, object value, long versionId, long isDeleted) ReadRow(string path)

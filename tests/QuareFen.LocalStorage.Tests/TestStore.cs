@@ -20,6 +20,12 @@ namespace QuareFen.LocalStorage.Tests
             return Path.Combine(folder, "store.db");
         }
 
+        public static void AssertValue(object expected, KeyValueService service, Key key)
+        {
+            Assert.True(service.TryGetValue(key, out object value), key + " not found");
+            Assert.Equal(expected, value);
+        }
+
         public static T Next<T>(BlockingCollection<T> received)
         {
             Assert.True(received.TryTake(out T item, TimeSpan.FromSeconds(10)), "nothing arrived in 10 s");
