@@ -12,7 +12,7 @@ namespace QuareFen.LocalStorage
 {
     internal sealed class KeyValueReader : DataStorageOperations
     {
-        private const int MAX_BULK_ID_QUERIES = 20;
+        internal const int MAX_BULK_ID_QUERIES = 20;
 
         /// <summary>
         /// All reads go through the read-only connection.

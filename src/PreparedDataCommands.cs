@@ -15,8 +15,6 @@ namespace QuareFen.LocalStorage
         /// </summary>
         private const string NextVersionId = "(SELECT IFNULL(MAX(VersionId), 0) + 1 FROM KeyValues)";
 
-        private const int ManyIdsCount = 20;
-
         private readonly Dictionary<DataCommandType, DataCommand> dataCommands = new Dictionary<DataCommandType, DataCommand>();
 
         public PreparedDataCommands(DataStorage dataStorage)
@@ -44,8 +42,8 @@ namespace QuareFen.LocalStorage
                 case DataCommandType.TryReadValueAndVersionIdById:
                     return ("SELECT Value, VersionId, IsDeleted FROM KeyValues WHERE Id = @p0;", 1);
                 case DataCommandType.TryReadManyValueAndVersionIdByIds:
-                    string idParameters = string.Join(", ", Enumerable.Range(0, ManyIdsCount).Select(index => "@p" + index));
-                    return ($"SELECT Id, Value, VersionId, IsDeleted FROM KeyValues WHERE Id IN ({idParameters});", ManyIdsCount);
+                    string idParameters = string.Join(", ", Enumerable.Range(0, KeyValueReader.MAX_BULK_ID_QUERIES).Select(index => "@p" + index));
+                    return ($"SELECT Id, Value, VersionId, IsDeleted FROM KeyValues WHERE Id IN ({idParameters});", KeyValueReader.MAX_BULK_ID_QUERIES);
                 case DataCommandType.ReadKeyValuesWithVersionIdGreaterThan:
                     return ("SELECT Id, Value, VersionId, IsDeleted FROM KeyValues WHERE VersionId > @p0;", 1);
                 case DataCommandType.ReadIdAndVersionIdHavingVersionIdGreaterThan:
