@@ -35,6 +35,12 @@ namespace QuareFen.LocalStorage
 
         private volatile bool isDisposed;
 
+        /// <summary>
+        /// What made opening or migrating fail. Entry points throw it after the wait, so no caller
+        /// goes on with an unopened or unmigrated connection.
+        /// </summary>
+        private Exception? initializationException;
+
         public FileConnection(
             DataSource dataSource,
             bool useSeparateConnectionForReadOnlyAccess)
@@ -147,6 +153,10 @@ namespace QuareFen.LocalStorage
                     // just after the object is created in the constructor
                     // ignore
                 }
+                catch (Exception exception)
+                {
+                    initializationException = exception;
+                }
                 finally
                 {
                     initializationCompletedEvent.Set();
@@ -226,6 +236,10 @@ namespace QuareFen.LocalStorage
         private void EnsureInitializationIsCompleted()
         {
             initializationCompletedEvent.Wait();
+            if (initializationException != null)
+            {
+                throw new InvalidOperationException("The database file could not be opened or migrated.", initializationException);
+            }
         }
 
         /// <summary>

@@ -162,7 +162,8 @@ namespace QuareFen.LocalStorage.Tests
 
             service.SetValue(Color, "red");
             Assert.False(service.TryGetValue(Color, out _));
-            Assert.NotNull(TestStore.Next(errors));
+            // The failure to open is what is reported, not a later one of the unopened connection.
+            Assert.IsType<SQLiteException>(TestStore.Next(errors).InnerException);
         }
     }
 }
